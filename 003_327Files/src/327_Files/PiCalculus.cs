@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Text;
+using VIPLE_Runtime;
 
 namespace SemanticVerifier {
     public class PiCalculus {

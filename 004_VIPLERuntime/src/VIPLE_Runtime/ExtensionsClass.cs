@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace VIPLE_Runtime
@@ -13,6 +14,10 @@ namespace VIPLE_Runtime
 
         public static Stack<T> CloneStack<T>(this Stack<T> originalStack) {
             return new Stack<T>(new Stack<T>(originalStack));
+        }
+
+        public static T ForceCast<T>(object value) {
+            return (T)Convert.ChangeType(value, typeof(T));
         }
     }
 }
