@@ -209,6 +209,9 @@ namespace VIPLE_Runtime
                 else if (currentNode is ExitCustomAction) {
                     var customAction = _threadLocalData.ExitCustomActions.Pop();
                     _threadLocalData.CustomVariables.Pop();
+                    if (_threadLocalData.CustomServiceActions.Count > 0 && _threadLocalData.CustomServiceActions.Peek().ActionID == customAction.Item1) {
+                        _threadLocalData.CustomServiceActions.Pop();
+                    }
                     MoveToNext(ref currentNode, customAction.Item2, "", customAction.Item1);
                     return 1;
                 }
