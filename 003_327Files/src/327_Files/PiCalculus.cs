@@ -799,21 +799,14 @@ namespace SemanticVerifier {
                                         }
                                     }
 
-                                    if (unit.IfSwitchNext.ContainsKey(i)) {
-                                        foreach(PiCalculusChannel nextChannel in unit.IfSwitchNext[i]) {
-                                            nextChannel.Value = currentValue;
-                                            nextUnits.Add(nextChannel.Outgoing);
-
-                                            if (nextChannel.Outgoing.Type == Merge || nextChannel.Outgoing.Type == Join) {
-                                                nextChannel.Outgoing.Previous = nextChannel;
-                                            }
-                                        }
-                                        break;
-                                    }
+                                    PassOnBranch(unit, i, currentValue, nextUnits);
                                     break;
                                 }
                                 break;
                             case Switch:
+                                // The first case whose value equals the incoming value, else the default branch (-1).
+                                int caseIndex = (unit.Value as List<string>).FindIndex(switchCase => Equals(_evaluateExpression(switchCase, currentValue, _variableValues), currentValue));
+                                PassOnBranch(unit, caseIndex, currentValue, nextUnits);
                                 break;
                         }
 
@@ -899,6 +892,19 @@ namespace SemanticVerifier {
                     }
                     else {
                         currentUnits = nextUnits;
+                    }
+                }
+            }
+
+            private static void PassOnBranch(PiCalculusUnit unit, int branch, Object currentValue, List<PiCalculusUnit> nextUnits) {
+                if (unit.IfSwitchNext.ContainsKey(branch)) {
+                    foreach(PiCalculusChannel nextChannel in unit.IfSwitchNext[branch]) {
+                        nextChannel.Value = currentValue;
+                        nextUnits.Add(nextChannel.Outgoing);
+
+                        if (nextChannel.Outgoing.Type == Merge || nextChannel.Outgoing.Type == Join) {
+                            nextChannel.Outgoing.Previous = nextChannel;
+                        }
                     }
                 }
             }
