@@ -88,7 +88,7 @@ public class RuntimeTests
         var gate = new ManualResetEventSlim();
         var handled = new ManualResetEventSlim();
         var start = Step(1, _ => 0);
-        var body = Step(3, input => { calls++; looping = Thread.CurrentThread; reached.Set(); gate.Wait(); return input; });
+        var body = Step(3, input => { calls++; looping = Thread.CurrentThread; reached.Set(); gate.Wait(Timeout); return input; });
         Chain(start, new EnterWhileAction(2, (input, custom, global) => true), body, new EndWhileAction(4));
         var runtime = Run(start);
         var keyPress = new EventAction(10);
