@@ -11,6 +11,8 @@ public class RuntimeTests
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
     private readonly ThreadBuilder _builder = new ThreadBuilder();
     private readonly ConcurrentQueue<object> _errors = new ConcurrentQueue<object>();
+    private readonly ManualResetEventSlim _done = new ManualResetEventSlim();
+    private object _result;
 
     private static BasicAction Step(int id, Func<object, object> function) {
         return new BasicAction(id, (input, custom, global) => function(input));
@@ -19,6 +21,18 @@ public class RuntimeTests
     // The activity function of a custom activity pushes its variables; its ExitCustomAction pops them.
     private static Func<object, Stack<object>, Stack<object>, object> PushVariables() {
         return (input, custom, global) => { custom.Push(new Dictionary<string, object>()); return null; };
+    }
+
+    // The last step of a test program: keeps the value that reaches it and signals the test.
+    private BasicAction Finish(int id) {
+        return Step(id, input => { _result = input; _done.Set(); return input; });
+    }
+
+    // Registers the custom activity "Double", whose body doubles the value.
+    private void RegisterDouble() {
+        var multiply = Step(100, input => (int)input * 2);
+        Chain(multiply, new ExitCustomAction(101));
+        _builder.RegisterCustomActionThread("Double", multiply);
     }
 
     private RuntimeStarter Run(params ActionBase[] heads) {
@@ -38,8 +52,7 @@ public class RuntimeTests
 
     [Fact]
     public void ProgramLoopsJoinsSwitchesAndMerges() {
-        object joined = null, result = null;
-        var done = new ManualResetEventSlim();
+        object joined = null;
         var start = Step(1, _ => 0);
         var join = new JoinAction(8, new[] { "count", "name" }, new[] { 5, 6 });
         Chain(start, new EnterWhileAction(2, (input, custom, global) => (int)input < 3), Step(3, input => (int)input + 1), new EndWhileAction(4), Step(5, input => input), join);
@@ -55,47 +68,41 @@ public class RuntimeTests
         _builder.AddNextAction(choose, right, 1);
         var merge = new MergeAction(12);
         Chain(wrong, merge);
-        Chain(right, merge, Step(13, input => { result = input; done.Set(); return input; }));
+        Chain(right, merge, Finish(13));
         Run(start, name);
-        Assert.True(done.Wait(Timeout));
+        Assert.True(_done.Wait(Timeout));
         Assert.Equal(new Dictionary<string, object> { ["count"] = 3, ["name"] = "loop" }, joined);
-        Assert.Equal("right branch", result);
+        Assert.Equal("right branch", _result);
     }
 
     [Fact]
     public void CustomActionsRunTheirBodiesAndCustomEventsStartTheirHandlers() {
-        object handled = null;
-        var done = new ManualResetEventSlim();
-        var multiply = Step(100, input => (int)input * 2);
-        Chain(multiply, new ExitCustomAction(101));
-        _builder.RegisterCustomActionThread("Double", multiply);
+        RegisterDouble();
         var handler = new EventAction(50);
-        Chain(handler, Step(51, input => { handled = input; done.Set(); return input; }));
+        Chain(handler, Finish(51));
         _builder.RegisterCustomEventThread("Ping", handler);
         var start = Step(1, _ => 4);
         Chain(start, new CustomAction(2, PushVariables(), "Double"), new CustomAction(3, PushVariables(), "Double"), new CustomEventAction(4, "Ping"));
         Run(start);
-        Assert.True(done.Wait(Timeout));
-        Assert.Equal(16, handled);
+        Assert.True(_done.Wait(Timeout));
+        Assert.Equal(16, _result);
     }
 
     [Fact]
     public void EventThreadRunsItsHandlerAndStopProgramEndsEveryThread() {
         int calls = 0;
         Thread looping = null;
-        object key = null;
         var reached = new ManualResetEventSlim();
         var gate = new ManualResetEventSlim();
-        var handled = new ManualResetEventSlim();
         var start = Step(1, _ => 0);
         var body = Step(3, input => { calls++; looping = Thread.CurrentThread; reached.Set(); gate.Wait(Timeout); return input; });
         Chain(start, new EnterWhileAction(2, (input, custom, global) => true), body, new EndWhileAction(4));
         var runtime = Run(start);
         var keyPress = new EventAction(10);
-        Chain(keyPress, Step(11, input => { key = input; handled.Set(); return input; }));
+        Chain(keyPress, Finish(11));
         runtime.StartEventThread(keyPress, "KeyPress", 'w');
-        Assert.True(handled.Wait(Timeout));
-        Assert.Equal('w', key);
+        Assert.True(_done.Wait(Timeout));
+        Assert.Equal('w', _result);
         Assert.True(reached.Wait(Timeout));
         runtime.StopProgram();
         gate.Set();
@@ -105,8 +112,6 @@ public class RuntimeTests
 
     [Fact]
     public void BreakLeavesTheLoopThroughItsEndWhile() {
-        object result = null;
-        var done = new ManualResetEventSlim();
         var start = Step(1, _ => 0);
         var check = new SwitchAction(4, (input, custom, global) => (int)input == 2 ? 1 : 0, 2);
         Chain(start, new EnterWhileAction(2, (input, custom, global) => true), Step(3, input => (int)input + 1), check);
@@ -114,10 +119,10 @@ public class RuntimeTests
         var leave = new BreakAction(5);
         _builder.AddNextAction(check, endLoop, 0);
         _builder.AddNextAction(check, leave, 1);
-        Chain(leave, endLoop, Step(7, input => { result = input; done.Set(); return input; }));
+        Chain(leave, endLoop, Finish(7));
         Run(start);
-        Assert.True(done.Wait(Timeout));
-        Assert.Equal(2, result);
+        Assert.True(_done.Wait(Timeout));
+        Assert.Equal(2, _result);
         Assert.Empty(_errors);
     }
 
@@ -149,18 +154,14 @@ public class RuntimeTests
 
     [Fact]
     public void CustomActionAfterAServiceActionRunsTheRegisteredThread() {
-        object result = null;
-        var done = new ManualResetEventSlim();
         var triple = Step(200, input => (int)input * 3);
         Chain(triple, new ExitCustomAction(201));
         var service = new CustomServiceTemplate(new Dictionary<string, Type>(), new Dictionary<string, Type>(), null, new Dictionary<string, ActionBase> { ["Triple"] = triple });
-        var multiply = Step(100, input => (int)input * 2);
-        Chain(multiply, new ExitCustomAction(101));
-        _builder.RegisterCustomActionThread("Double", multiply);
+        RegisterDouble();
         var start = Step(1, _ => 4);
-        Chain(start, new CustomServiceAction(2, PushVariables(), "Triple", service), new CustomAction(3, PushVariables(), "Double"), Step(4, input => { result = input; done.Set(); return input; }));
+        Chain(start, new CustomServiceAction(2, PushVariables(), "Triple", service), new CustomAction(3, PushVariables(), "Double"), Finish(4));
         Run(start);
-        Assert.True(done.Wait(Timeout));
-        Assert.Equal(24, result);
+        Assert.True(_done.Wait(Timeout));
+        Assert.Equal(24, _result);
     }
 }

@@ -54,19 +54,16 @@ public static class Program
             Console.WriteLine("joined: count {0}, doubled {1}", values["count"], values["doubled"]);
             return (int)values["count"] > (int)values["doubled"] ? 0 : 1;
         }, 2);
-        var countLarger = new BasicAction(10, (input, custom, global) => {
-            Console.WriteLine("count is larger");
-            done.Set();
-            return input;
-        });
-        var doubledLarger = new BasicAction(11, (input, custom, global) => {
-            Console.WriteLine("doubled is larger");
-            done.Set();
-            return input;
-        });
+        BasicAction Report(int id, string text) {
+            return new BasicAction(id, (input, custom, global) => {
+                Console.WriteLine(text);
+                done.Set();
+                return input;
+            });
+        }
         builder.AddNextAction(join, larger);
-        builder.AddNextAction(larger, countLarger, 0);
-        builder.AddNextAction(larger, doubledLarger, 1);
+        builder.AddNextAction(larger, Report(10, "count is larger"), 0);
+        builder.AddNextAction(larger, Report(11, "doubled is larger"), 1);
 
         var runtime = new RuntimeStarter(builder, error => Console.WriteLine("error: {0}", error), new Dictionary<string, object>());
         runtime.RunProgram();
