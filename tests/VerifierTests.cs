@@ -96,7 +96,7 @@ public class VerifierTests
         PiCalculus model = Program.BuildModel();
         Assert.Equal(string.Join(Environment.NewLine, new[] {
             "true;state.status == \"idle\";\"You must initialize your status to the initial value (idle).\"",
-            "state.status == \"idle\";state.count == 0;\"After setting status to \"idle\", count must then be set to 0.\"",
+            "state.status == \"idle\";state.count == 0;\"After setting status to idle, count must then be set to 0.\"",
             "state.count == 0;state.count == 1;\"After setting count to 0, count must then be set to 1.\"",
             "state.count == 1;state.count == 2;\"After setting count to 1, count must then be set to 2.\"",
             "state.count == 2;state.count == 3;\"After setting count to 2, count must then be set to 3.\"",
@@ -125,6 +125,15 @@ public class VerifierTests
     public void NegatedPostconditionMustNeverHold() {
         Assert.Equal("Error: name must never be two." + Environment.NewLine,
             Verify(SwitchModel(2), "true;~state.name == \"two\";\"name must never be two.\"\ntrue;~state.name == \"one\";\"name must never be one.\""));
+    }
+
+    [Fact]
+    public void FailedCheckReportsItsMessageAndLeavesNoStateBehind() {
+        string[] rules = new SemanticLogicVerifier(Program.BuildModel(), null, Evaluators.Eval, Evaluators.PartialEval).GenerateRules().Split(Environment.NewLine);
+        Assert.Equal("Error: After setting status to idle, count must then be set to 5." + Environment.NewLine,
+            Verify(Program.BuildModel(), rules[0] + "\n" + rules[1].Replace("0", "5")));
+        Assert.Equal("Error: never 2" + Environment.NewLine,
+            Verify(LoopModel("state.count + 1"), "true;~state.count == 2;\"never 2\"\ntrue;state.count == 3;\"reaches 3\""));
     }
 
     [Fact]

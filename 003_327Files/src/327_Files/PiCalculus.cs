@@ -636,27 +636,31 @@ namespace SemanticVerifier {
                         condition[1] = condition[1].Substring(1);
                     }
 
+                    // Save the current variable values and loop closeness to restore if the condition fails.
+                    Dictionary<string, Object> originalVariableValues = new Dictionary<string, Object>(_variableValues);
+                    Dictionary<PiCalculusUnit, double> originalCloseness = loopConditionIfs.Keys.ToDictionary(unit => unit, unit => unit.BooleanCloseness);
+                    void ReturnToOriginalState() {
+                        _variableValues = originalVariableValues;
+                        foreach (PiCalculusUnit loopCondition in originalCloseness.Keys) loopCondition.BooleanCloseness = originalCloseness[loopCondition];
+                    }
+
                     if (condition.Length == 4) {
                         List<PiCalculusUnit> filteredUnits = units.Union(eventUnits.Where(unit => unit.Value.ToString().ToLower() == condition[3].ToLower())).ToList();
-                        Dictionary<string, object> originalVariableValues = new Dictionary<string, object>(_variableValues);
                         var tempUnits = VerifyHelper(condition[1], condition[2], out bool passed, shouldFail, filteredUnits, errors, Array.IndexOf(conditions, line));
                         if (passed) {
                             units = tempUnits;
                         }
                         else {
-                            _variableValues = originalVariableValues; // Return to original state for next condition check.
+                            ReturnToOriginalState(); // Return to original state for next condition check.
                         }
                     }
                     else {
-                        // Save the current variable values to restore if the condition fails.
-                        Dictionary<string, Object> originalVariableValues = new Dictionary<string, Object>(_variableValues);
-
                         var newUnits = VerifyHelper(condition[1], condition[2], out bool passed, shouldFail, units, errors, Array.IndexOf(conditions, line));
                         if (passed) {
                             units = newUnits;
                         }
                         else {
-                            _variableValues = originalVariableValues; // Return to original state for next condition check.
+                            ReturnToOriginalState(); // Return to original state for next condition check.
                         }
                     }
                     iter++;
@@ -730,7 +734,7 @@ namespace SemanticVerifier {
                                             results.AppendLine($"{first};state.{prevVar} == {prevVal};\"You must initialize your {prevVar} to the initial value ({currentValue}).\"");
                                         }
                                         else {
-                                            results.AppendLine($"{first};state.{prevVar} == {prevVal};\"After setting {oldPrevVar} to {oldPrevVal}, {prevVar} must then be set to {currentValue}.\"");
+                                            results.AppendLine($"{first};state.{prevVar} == {prevVal};\"After setting {oldPrevVar} to {oldPrevVal.Trim('"')}, {prevVar} must then be set to {currentValue}.\"");
                                         }
                                     }
                                 }
