@@ -86,6 +86,7 @@ public class VerifierTests
         Program.Chain(second, Program.Unit(Variable, "x"));
         var variables = new Dictionary<string, Type> { ["x"] = typeof(int) };
         Assert.Contains("Race condition with variable used concurrently in another thread: x", RaceCheck(new PiCalculus(variables, new List<PiCalculusUnit> { first, second })));
+        Assert.DoesNotContain("No race conditions found.", RaceCheck(new PiCalculus(variables, new List<PiCalculusUnit> { first, second })));
         string oneThread = RaceCheck(new PiCalculus(variables, new List<PiCalculusUnit> { first }));
         Assert.Contains("No race conditions found.", oneThread);
         Assert.DoesNotContain("Race condition", oneThread);
@@ -103,6 +104,27 @@ public class VerifierTests
             "state.status == \"idle\";state.status == \"moving\";\"If the state is idle and w occurs, the state should become moving.\";w",
             "state.status == \"moving\";state.status == \"stopped\";\"If the state is moving and s occurs, the state should become stopped.\";s"
         }), new SemanticLogicVerifier(model, null, Evaluators.Eval, Evaluators.PartialEval).GenerateRules());
+    }
+
+    [Fact]
+    public void RulesFollowEachKeyPressThatSetsAValueAndNeedNoVariables() {
+        ResetIDs();
+        var start = Program.Unit(Data, "idle");
+        Program.Chain(start, Program.Unit(Variable, "status"));
+        var pressW = Program.Unit(KeyPressEvent, "w");
+        Program.Chain(pressW, Program.Unit(Data, "moving"), Program.Unit(Variable, "status"));
+        var pressQ = Program.Unit(KeyPressEvent, "q");
+        Program.Chain(pressQ, Program.Unit(Data, "quit"));
+        var model = new PiCalculus(new Dictionary<string, Type> { ["status"] = typeof(string) }, new List<PiCalculusUnit> { start, pressW, pressQ });
+        Assert.Equal(string.Join(Environment.NewLine, new[] {
+            "true;state.status == \"idle\";\"You must initialize your status to the initial value (idle).\"",
+            "state.status == \"idle\";state.status == \"moving\";\"If the state is idle and w occurs, the state should become moving.\";w",
+            "state.status == \"moving\";state.status == \"moving\";\"If the state is moving and w occurs, the state should become moving.\";w"
+        }), new SemanticLogicVerifier(model, null, Evaluators.Eval, Evaluators.PartialEval).GenerateRules());
+        var calculation = Program.Unit(Data, 1);
+        Program.Chain(calculation, Program.Unit(Calculate, "value + 1"));
+        model = new PiCalculus(new Dictionary<string, Type>(), new List<PiCalculusUnit> { calculation });
+        Assert.Equal("", new SemanticLogicVerifier(model, null, Evaluators.Eval, Evaluators.PartialEval).GenerateRules());
     }
 
     [Fact]
@@ -146,5 +168,21 @@ public class VerifierTests
     public void SwitchTakesTheMatchingCaseElseTheDefault() {
         Assert.Equal("", Verify(SwitchModel(2), "true;state.name == \"two\";\"the switch must take case 2.\""));
         Assert.Equal("", Verify(SwitchModel(5), "true;state.name == \"other\";\"the switch must take its default.\""));
+    }
+
+    [Fact]
+    public void JoinAfterAnIfBranchWaitsForBothInputs() {
+        ResetIDs();
+        var first = Program.Unit(Data, 1);
+        var check = Program.Unit(If, new List<string> { "value == 1" });
+        var second = Program.Unit(Data, 2);
+        var join = Program.Unit(Join, new List<string> { "a", "b" });
+        Program.Link(first, check);
+        Program.Link(check, join, 0);
+        Program.Chain(second, Program.Unit(Calculate, "value"), join);
+        join.JoinPrevious = new Dictionary<int, PiCalculusChannel> { [0] = check.IfSwitchNext[0][0], [1] = join.Previous };
+        Program.Chain(join, Program.Unit(Calculate, "(int)value[\"a\"] + (int)value[\"b\"]"), Program.Unit(Variable, "sum"));
+        var model = new PiCalculus(new Dictionary<string, Type> { ["sum"] = typeof(int) }, new List<PiCalculusUnit> { first, second });
+        Assert.Equal("", Verify(model, "true;state.sum == 3;\"the join must add both inputs.\""));
     }
 }

@@ -330,6 +330,7 @@ namespace SemanticVerifier {
             private void VerifyHelper(List<PiCalculusUnit> currentUnits) {
                 List<PiCalculusUnit> nextUnits = new List<PiCalculusUnit>();
                 BitArray readVariables = new BitArray(_variableCount);
+                bool verifyNext = false;
 
                 if (currentUnits.Count == 0) {
                     Console.WriteLine("No race conditions found.");
@@ -411,9 +412,14 @@ namespace SemanticVerifier {
                                 HandleAddingNext(nextChannel, unit, readVariables, nextUnits);
                             }
                             
-                            VerifyHelper(nextUnits);
+                            verifyNext = true;
                         }
                     }
+                }
+
+                // The successors of all concurrent units are verified together, once.
+                if (verifyNext) {
+                    VerifyHelper(nextUnits);
                 }
             }
 
@@ -565,10 +571,12 @@ namespace SemanticVerifier {
                 List<string> bestActivityOrderPerms = null;
                 foreach (List<string> eventPermutation in permutations) {
                     List<string> activityOrder = new List<string>();
+                    List<string> eventOrder = new List<string>();
                     for (int i = 0; i < eventPermutation.Count; i++) {
                         VerifyHelper(null, null, out dummy, false, eventUnits.Where(unit => unit.Value.ToString().ToLower() == eventPermutation[i]).ToList(), outputString, Unused);
                         if (outputString.Length > 0) {
                             activityOrder.Add(outputString.ToString());
+                            eventOrder.Add(eventPermutation[i]);
                         }
 
                         outputString.Clear();
@@ -577,19 +585,19 @@ namespace SemanticVerifier {
                     // Reset Variable Values.
                     _variableValues = new Dictionary<string, Object>(originalVariableValues);
 
-                    activityOrder = activityOrder.Distinct().ToList();
+                    int distinctCount = activityOrder.Distinct().Count();
 
                     // If the number of branches alone exceeds the best count, save this one as a potential official one.
-                    if (bestActivityOrderPerms == null || activityOrder.Count > bestActivityOrderPerms.Count)
+                    if (bestActivityOrderPerms == null || distinctCount > bestActivityOrderPerms.Distinct().Count())
                     {
                         bestActivityOrderPerms = activityOrder;
-                        bestEventOrderPerms = eventPermutation;
+                        bestEventOrderPerms = eventOrder;
                     }
                 }
                 StringBuilder addedOutput = new StringBuilder();
 
                 addedOutput.AppendLine(output.ToString().TrimEnd('\r', '\n'));
-                string initialVariableValue = originalVariableValues.Values.ToList()[0].ToString();
+                string initialVariableValue = originalVariableValues.Values.FirstOrDefault()?.ToString();
                 for (int i = 0; i < bestEventOrderPerms.Count; i++) {
                     string nextVariableValue = bestActivityOrderPerms[i];
                     addedOutput.AppendLine($"state.status == \"{initialVariableValue}\";state.status == \"{nextVariableValue}\";\"If the state is {initialVariableValue} and {bestEventOrderPerms[i]} occurs, the state should become {nextVariableValue}.\";{bestEventOrderPerms[i]}");
@@ -903,10 +911,28 @@ namespace SemanticVerifier {
             private static void PassOnBranch(PiCalculusUnit unit, int branch, Object currentValue, List<PiCalculusUnit> nextUnits) {
                 if (unit.IfSwitchNext.ContainsKey(branch)) {
                     foreach(PiCalculusChannel nextChannel in unit.IfSwitchNext[branch]) {
+                        // As after a Next channel, a Join queues the value and goes on only once every input has one.
+                        if (nextChannel.Outgoing.Type == Join) {
+                            if (nextChannel.Value is not Queue) {
+                                nextChannel.Value = nextChannel.BackupValue ?? new Queue();
+                            }
+                            (nextChannel.Value as Queue).Enqueue(currentValue);
+                            foreach (PiCalculusChannel channel in nextChannel.Outgoing.JoinPrevious.Values.Where(channel => channel.Value is Dictionary<string, object>)) {
+                                channel.Value = channel.BackupValue;
+                            }
+                            if (nextChannel.Outgoing.JoinPrevious.Values.All(channel => (channel.Value as Queue)?.Count > 0)) {
+                                var joinedVariableNames = nextChannel.Outgoing.Value as List<string>;
+                                nextChannel.BackupValue = nextChannel.Value;
+                                nextChannel.Value = nextChannel.Outgoing.JoinPrevious.ToDictionary(pair => joinedVariableNames[pair.Key], pair => (pair.Value.Value as Queue).Dequeue());
+                                nextUnits.Add(nextChannel.Outgoing);
+                                nextChannel.Outgoing.Previous = nextChannel;
+                            }
+                            continue;
+                        }
                         nextChannel.Value = currentValue;
                         nextUnits.Add(nextChannel.Outgoing);
 
-                        if (nextChannel.Outgoing.Type == Merge || nextChannel.Outgoing.Type == Join) {
+                        if (nextChannel.Outgoing.Type == Merge) {
                             nextChannel.Outgoing.Previous = nextChannel;
                         }
                     }
