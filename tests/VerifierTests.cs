@@ -85,8 +85,9 @@ public class VerifierTests
         Program.Chain(first, Program.Unit(Variable, "x"));
         Program.Chain(second, Program.Unit(Variable, "x"));
         var variables = new Dictionary<string, Type> { ["x"] = typeof(int) };
-        Assert.Contains("Race condition with variable used concurrently in another thread: x", RaceCheck(new PiCalculus(variables, new List<PiCalculusUnit> { first, second })));
-        Assert.DoesNotContain("No race conditions found.", RaceCheck(new PiCalculus(variables, new List<PiCalculusUnit> { first, second })));
+        string twoThreads = RaceCheck(new PiCalculus(variables, new List<PiCalculusUnit> { first, second }));
+        Assert.Contains("Race condition with variable used concurrently in another thread: x", twoThreads);
+        Assert.DoesNotContain("No race conditions found.", twoThreads);
         string oneThread = RaceCheck(new PiCalculus(variables, new List<PiCalculusUnit> { first }));
         Assert.Contains("No race conditions found.", oneThread);
         Assert.DoesNotContain("Race condition", oneThread);
