@@ -1,14 +1,12 @@
 using System;
 using UnityEngine;
 
-[global::System.Serializable]
-public class CarControler : global::UnityEngine.MonoBehaviour {
-    public CarControler() {
-    }
+[Serializable]
+public class CarControler : MonoBehaviour {
     public void Update() {
-        if (global::UnityEngine.Input.GetKey(@"w")) this.transform.Translate(new global::UnityEngine.Vector3(0f, 0f, 0.05f));
-        if (global::UnityEngine.Input.GetKey(@"s")) this.transform.Translate(new global::UnityEngine.Vector3(0f, 0f, -0.05f));
-        if (global::UnityEngine.Input.GetKey(@"d")) this.transform.Rotate(new global::UnityEngine.Vector3(0f, 2f, 0f));
-        if (global::UnityEngine.Input.GetKey(@"a")) this.transform.Rotate(new global::UnityEngine.Vector3(0f, -2f, 0f));
+        if (Input.GetKey("w")) transform.Translate(new Vector3(0f, 0f, 0.05f));
+        if (Input.GetKey("s")) transform.Translate(new Vector3(0f, 0f, -0.05f));
+        if (Input.GetKey("d")) transform.Rotate(new Vector3(0f, 2f, 0f));
+        if (Input.GetKey("a")) transform.Rotate(new Vector3(0f, -2f, 0f));
     }
 }
