@@ -163,13 +163,11 @@ namespace VIPLE_Runtime
             if (head == null) {
                 throw new ArgumentException("Illegal argument passed to ExecuteCommands.");
             }
-            short exeCount = 0;
             while (currentNode != null) {
                 if (!_running) {
                     Console.WriteLine("Tried to execute an action after the program was stopped.");
                     return;
                 }
-                exeCount++;
                 if (ExecuteNode(ref currentNode) != 1) {
                     MoveToNext(ref currentNode, currentNode.NextActions);
                 }
@@ -299,7 +297,6 @@ namespace VIPLE_Runtime
         }
 
         private void MoveToNext(ref ActionBase currentNode, List<ActionBase> nextActivities, string spawnName = "", int actionID = -1) {
-            var currentActionID = currentNode.ActionID;
             // Do all this stuff if we have multiple next-actions.
             if (nextActivities.Count > 1) {
                 SpawnThreads(nextActivities, currentNode, spawnName, actionID);
