@@ -48,10 +48,10 @@ namespace SemanticVerifier {
         // This method is used for debugging to verify that the parallel model was translated into the
         // Pi-Calculus properly; it calls a helper because the translation is also recursive.
         public override string ToString() {
-            List<PiCalculusUnit> unitsToOutput = new List<PiCalculusUnit>();
+            List<PiCalculusUnit> handledJoins = new List<PiCalculusUnit>();
             List<PiCalculusUnit> handledMerges = new List<PiCalculusUnit>();
             StringBuilder output = new StringBuilder();
-            ToStringHelper(output, Heads, unitsToOutput, handledMerges);
+            ToStringHelper(output, Heads, handledJoins, handledMerges);
             return output.ToString();
         }
 
@@ -107,11 +107,10 @@ namespace SemanticVerifier {
                     }
                 }
 
-                int channelCount = 1;
                 if (unit.Type != If && unit.Type != Switch) {
                     if (unit.Next != null) {
                         foreach (PiCalculusChannel nextChannel in unit.Next) {
-                            builder.Append(String.Format("a{0}<x>.", nextChannel._id, channelCount++));
+                            builder.Append(String.Format("a{0}<x>.", nextChannel._id));
                         }
                         builder.Remove(builder.Length - 1, 1);
                         builder.AppendLine();
@@ -140,7 +139,7 @@ namespace SemanticVerifier {
                         }
 
                         foreach (PiCalculusChannel nextChannel in ifSwitchNext.Value) {
-                            builder.Append(String.Format("a{0}<x>.", nextChannel._id, channelCount++));
+                            builder.Append(String.Format("a{0}<x>.", nextChannel._id));
                         }
                         builder.Remove(builder.Length - 1, 1);
                         builder.Append(' ');
@@ -629,7 +628,6 @@ namespace SemanticVerifier {
 
                 var eventUnits = _piCalculus.Heads.Where(unit => unit.Type == KeyPressEvent).ToList();
 
-                int iter = 0;
                 foreach (string line in conditions) {
                     string[] condition = line.Split(';');
 
@@ -671,7 +669,6 @@ namespace SemanticVerifier {
                             ReturnToOriginalState(); // Return to original state for next condition check.
                         }
                     }
-                    iter++;
 
                     if (units == null) { // Null indicates an error occurred (usually a postcondition didn't yield a boolean)
                         errors.AppendLine($"An error occurred. Verification has been stopped.");
